@@ -257,7 +257,7 @@ namespace BPNN
                 scaled_input = scaled_input.SubMatrix(scaled_input.RowCount - max_size_train_input, max_size_train_input, 0, scaled_input.ColumnCount);
             }
 
-            if (temp_number_out_of_sample >= max_size_train_input)
+            if (n_ofs > 0 && temp_number_out_of_sample >= max_size_train_input)
             {
                 throw new ApplicationException(string.Format("Out of sample index must be in last 3000 data points"));
             }
@@ -720,7 +720,7 @@ namespace BPNN
                 {
                     for (int j = 0; j < cols.GetLength(0); j++)
                     {
-                        if (cols[j] < i)
+                        if (i < cols[j])
                         {
                             cols_shift[j] = cols_shift[j] + 1;
                         }
@@ -740,7 +740,7 @@ namespace BPNN
             Matrix<double> output_matrix = Matrix<double>.Build.Dense(horizon, num_outputs);
             Matrix<double> x_matrix = Matrix<double>.Build.Dense(1, num_inputs);
 
-            Vector<double> scaled_var_matrix1 = new DenseVector(1);
+            Vector<double> scaled_var_matrix1 = Vector<double>.Build.Dense(data_len, (i => i + 1));
 
             double count = 0;
             for (int i = 0; i < horizon; i++)
@@ -865,7 +865,7 @@ namespace BPNN
             Matrix<double> output_matrix = Matrix<double>.Build.Dense(horizon, num_outputs);
             Matrix<double> x_matrix = Matrix<double>.Build.Dense(1, num_inputs);
 
-            Vector<double> scaled_var_matrix1 = new DenseVector(1);
+            Vector<double> scaled_var_matrix1 = Vector<double>.Build.Dense(data_len, (i => i + 1));
 
             double count = 0;
             for (int i = 0; i < horizon; i++)
@@ -1016,7 +1016,7 @@ namespace BPNN
                 {
                     for (int j = 0; j < cols.GetLength(0); j++)
                     {
-                        if (cols[j] < i)
+                        if (i < cols[j])
                         {
                             cols_shift[j] = cols_shift[j] + 1;
                         }

@@ -501,6 +501,11 @@ namespace BPNN
                     local_a[i] = Matrix<double>.Build.Dense(new_Q, 1, 1).Append(local_a[i]);
                 }
             }
+            // sum of squares error against the given outputs, in the form Forward_pass returns
+            if (new_output_data != null)
+            {
+                prediction_error = 0.5 * Math.Pow((local_a[M - 1] - new_output_data).FrobeniusNorm(), 2.0);
+            }
             return local_a[M - 1];
         }
         

@@ -1375,6 +1375,10 @@ namespace BPNN
             Matrix<double> unscaled_fitted_values;
             reverse_scale(scaled_fitted_values, scaledminmax, out unscaled_fitted_values);
             fitted_values = Recombine_Output(unscaled_fitted_values);
+            //training error of the fitted values against the rows of data that they fit
+            Matrix<double> fit_differences = fitted_values - data.SubMatrix(data.RowCount - fitted_values.RowCount, fitted_values.RowCount, 0, data.ColumnCount);
+            single_MSE = fit_differences.PointwisePower(2).ColumnSums() / fit_differences.RowCount;
+            total_MSE = single_MSE.Average();
         }
     }
 }

@@ -108,18 +108,33 @@ namespace BPNN.Tests
             Assert.NotEqual(net.unscaled_output_global.Column(2), net.unscaled_predictions.Column(2));
         }
 
-        [Fact]
-        public void Wrapper_with_seasonal_dummies_gives_finite_results_and_rejects_seasonal_0()
+        // rows where the season position (i + starter - 1) % 4 is 1 get 3 added in column 0
+        static bool Due(int i, int starter)
         {
-            ComputeNeuralNet net = new ComputeNeuralNet(Series(60), 50);
+            return (i + starter - 1) % 4 == 1;
+        }
+
+        [Theory]
+        [InlineData(1)]
+        [InlineData(3)]
+        public void Seasonal_dummies_put_the_forecast_peaks_on_the_due_rows_and_seasonal_0_throws(int starter)
+        {
+            Matrix<double> data = Matrix<double>.Build.Dense(83, 2, (i, j) => j == 0 ? 10 + (Due(i, starter) ? 3 : 0) + 0.1 * Math.Sin(i) : 5 + Math.Sin(i / 7.0));
+            ComputeNeuralNet net = new ComputeNeuralNet(data, 64);
             int[] node_array = { -1, -1 };
 
-            net.ComputeNeuralNet_from_wrapper(Series(60), node_array, "sigmoid", "none", 4, 1);
+            net.ComputeNeuralNet_from_wrapper(data, node_array, "sigmoid", "none", 4, starter);
 
-            Assert.True(double.IsFinite(net.OutofSampleMSE));
-            Assert.All(net.fitted_values.Enumerate(), v => Assert.True(double.IsFinite(v)));
-            Assert.All(net.ForecastAhead(6).Enumerate(), v => Assert.True(double.IsFinite(v)));
-            Assert.Throws<ApplicationException>(() => net.ComputeNeuralNet_from_wrapper(Series(60), node_array, "sigmoid", "none", 0, 1));
+            Matrix<double> forecast = net.ForecastAhead(8);
+            for (int i = 0; i < 8; i++)
+            {
+                Assert.Equal(Due(83 + i, starter), forecast[i, 0] > 11.5);
+            }
+            for (int i = 0; i < 19; i++)
+            {
+                Assert.Equal(Due(64 + i, starter), net.unscaled_predictions[i, 0] > 11.5);
+            }
+            Assert.Throws<ApplicationException>(() => net.ComputeNeuralNet_from_wrapper(data, node_array, "sigmoid", "none", 0, 1));
         }
 
         [Theory]

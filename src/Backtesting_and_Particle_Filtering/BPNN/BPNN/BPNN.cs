@@ -28,6 +28,7 @@ namespace BPNN
         private int global_data_len;
         private int global_type;
         private int global_q2;
+        private int global_starter;
         private bool global_same_flag;
         private bool[] global_same_value_array;
         private double[] global_same_values;
@@ -121,7 +122,7 @@ namespace BPNN
             }
 
             int k = 0;
-            int kfinal = (T + h) / season;
+            int kfinal = (T + h) / season + 1;
 
             for (k = 0; k < kfinal; k++)
             {
@@ -762,13 +763,13 @@ namespace BPNN
                     count = count + 1;
                     if (t > 0)
                     {
-                        var trend_value = ((double)data_len + count);
+                        var trend_value = ((double)n_ofs + count);
                         Matrix<double> scaled_var = trend_scale(scaled_var_matrix1, type, trend_value);
                         x_matrix = x_matrix.Append(scaled_var);
                     }
                     if (q2 > 0)
                     {
-                        int last_number = (int)(data_len + (int)count - (double)1);
+                        int last_number = (int)(n_ofs + (int)count + global_starter - (double)1);
                         int seasonpos;
 
                         Math.DivRem(last_number, q2 + 1, out seasonpos);
@@ -887,13 +888,13 @@ namespace BPNN
                     count = count + 1;
                     if (t > 0)
                     {
-                        var trend_value = ((double)data_len + count);
+                        var trend_value = ((double)n_ofs + count);
                         Matrix<double> scaled_var = trend_scale(scaled_var_matrix1, type, trend_value);
                         x_matrix = x_matrix.Append(scaled_var);
                     }
                     if (q2 > 0)
                     {
-                        int last_number = (int)(data_len + (int)count - (double)1);
+                        int last_number = (int)(n_ofs + (int)count + global_starter - (double)1);
                         int seasonpos;
 
                          Math.DivRem(last_number, q2 + 1, out seasonpos);
@@ -1075,7 +1076,7 @@ namespace BPNN
                     }
                     if (global_q2 > 0)
                     {
-                        int last_number = (int)(global_data_len + (int)count - (double)1);
+                        int last_number = (int)(global_data_len + (int)count + global_starter - (double)1);
                         int seasonpos;
 
                         Math.DivRem(last_number, global_q2 + 1, out seasonpos);
@@ -1166,7 +1167,7 @@ namespace BPNN
                     }
                     if (global_q2 > 0)
                     {
-                        int last_number = (int)(global_data_len + (int)count - (double)1);
+                        int last_number = (int)(global_data_len + (int)count + global_starter - (double)1);
                         int seasonpos;
 
                         Math.DivRem(last_number, global_q2 + 1, out seasonpos);
@@ -1345,6 +1346,7 @@ namespace BPNN
             global_scaledminmax = scaledminmax;                                             //used for scenario analysis
             global_t = t;
             global_q2 = q2;
+            global_starter = starter;
             scaled_prediction_input = full_test_input;
             int data_len = data.RowCount;
             global_data_len = data_len;

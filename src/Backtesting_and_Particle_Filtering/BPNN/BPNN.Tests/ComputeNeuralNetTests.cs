@@ -80,13 +80,14 @@ namespace BPNN.Tests
 
         [Theory]
         [InlineData(2, 0)]
-        [InlineData(0, 1)]
+        [InlineData(0, 2)]
         public void Scenario_forecast_puts_the_given_values_in_their_column_around_a_constant_column(int constant_col, int given_col)
         {
             ComputeNeuralNet net = constant_col == 2 ? default_net : new ComputeNeuralNet(Series(60, constant_col));
             Matrix<double> given = Matrix<double>.Build.DenseOfArray(new double[,] { { 10.5 }, { 10.8 }, { 11.0 } });
+            int[] cols = { given_col };
 
-            Matrix<double> forecast = net.ForecastAhead_scenario(3, new int[] { given_col }, given);
+            Matrix<double> forecast = net.ForecastAhead_scenario(3, cols, given);
 
             Assert.Equal(3, forecast.RowCount);
             for (int i = 0; i < 3; i++)
@@ -94,18 +95,23 @@ namespace BPNN.Tests
                 Assert.Equal(given[i, 0], forecast[i, given_col], 10);
                 Assert.Equal(7, forecast[i, constant_col]);
             }
+            // the same cols again, with one row held for every step
+            forecast = net.ForecastAhead_scenario(3, cols, given.SubMatrix(0, 1, 0, 1));
+            Assert.All(forecast.Column(given_col), v => Assert.Equal(10.5, v, 10));
         }
 
         [Fact]
         public void Hold_out_scenario_analysis_holds_the_given_column_at_its_actual_values()
         {
-            ComputeNeuralNet net = new ComputeNeuralNet(Series(60, 0), 50, new int[] { 1 });
+            int[] cols = { 2 };
+            ComputeNeuralNet net = new ComputeNeuralNet(Series(60, 0), 50, cols);
 
             for (int i = 0; i < 10; i++)
             {
-                Assert.Equal(net.unscaled_output_global[i, 1], net.unscaled_predictions[i, 1], 10);
+                Assert.Equal(net.unscaled_output_global[i, 2], net.unscaled_predictions[i, 2], 10);
             }
-            Assert.NotEqual(net.unscaled_output_global.Column(2), net.unscaled_predictions.Column(2));
+            Assert.NotEqual(net.unscaled_output_global.Column(1), net.unscaled_predictions.Column(1));
+            Assert.Equal(10.5, net.ForecastAhead_scenario(1, cols, Matrix<double>.Build.Dense(1, 1, 10.5))[0, 2], 10);
         }
 
         // rows where the season position (i + starter - 1) % 4 is 1 get 3 added in column 0

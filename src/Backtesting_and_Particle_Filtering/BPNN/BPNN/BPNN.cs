@@ -709,6 +709,7 @@ namespace BPNN
          //get the algebraic computations from hidden_layers structure, translate them to matrices, and that should decide the output
 
             //create this loop to help identify what variables have been cut out, and shift where the inputted variable should go accordingly
+            cols = (int[])cols.Clone();             //shift a copy, so the caller's array is left as given
             int[] cols_shift = new int[cols.GetLength(0)];
             for (int i = 0; i < cols.GetLength(0); i++)
             {
@@ -1005,6 +1006,7 @@ namespace BPNN
                 throw new ApplicationException(string.Format("Forecast horizon must greater than or equal to 1"));
             }
             //create this loop to help identify what variables have been cut out, and shift where the inputted variable should go accordingly
+            cols = (int[])cols.Clone();             //shift a copy, so the caller's array is left as given
             int[] cols_shift = new int[cols.GetLength(0)];
             for (int i = 0; i < cols.GetLength(0); i++)
             {
@@ -1104,7 +1106,7 @@ namespace BPNN
                 else 
                 {
                     Matrix<double> scenario_analysis_output = trained_nnets[0].Predict(x_matrix, null);
-                    output_matrix = output_matrix.Stack(Combine_specified_data(scenario_analysis_output, cols, scaled_specified_data.SubMatrix(i, 1, 0, scaled_specified_data.ColumnCount)));
+                    output_matrix = output_matrix.Stack(Combine_specified_data(scenario_analysis_output, cols, scaled_specified_data.SubMatrix(Math.Min(i, scaled_specified_data.RowCount - 1), 1, 0, scaled_specified_data.ColumnCount)));
                 }
             }
             //code used for obtaining forecasts 

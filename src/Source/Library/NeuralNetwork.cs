@@ -339,7 +339,7 @@ namespace BPNN
         }
 
         // This function changes the weights based on their gradients (RPROP)
-        void Change_gradients()
+        void Change_weights()
         {
             // insert weights into vector
             int vec_counter = 0;
@@ -417,7 +417,7 @@ namespace BPNN
         public void Backward_pass()
         {
             Calc_gradient();
-            Change_gradients();
+            Change_weights();
         }
 
         // This function is used to predict outputs of the network based on the new data given as input. Convoluted multidimensionality to fit structure of network

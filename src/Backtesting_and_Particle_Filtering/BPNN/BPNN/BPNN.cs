@@ -26,7 +26,7 @@ namespace BPNN
         public int global_lag;
         private int global_t;
         private int global_data_len;
-        private int global_type;
+        private int global_scaletype;
         private int global_q2;
         private int global_starter;
         private bool global_same_flag;
@@ -169,7 +169,7 @@ namespace BPNN
             //It is also good to identify when there is constant data that is given by the user due to a bad dataset, in which case
             // the neural network will not work.
 
-            Matrix<double> deepcopy = new DenseMatrix(data_matrix.RowCount, data_matrix.ColumnCount);
+            Matrix<double> varying_data = new DenseMatrix(data_matrix.RowCount, data_matrix.ColumnCount);
             same_value_array = new bool[data_matrix.ColumnCount];
             same_values = new double[data_matrix.ColumnCount];
             for (int i = 0; i < data_matrix.ColumnCount; i++)
@@ -195,21 +195,21 @@ namespace BPNN
 
                     if (first_case_thru && !same_value_array[i])
                     {
-                        deepcopy = data_matrix.SubMatrix(0, data_matrix.RowCount, i, 1);
+                        varying_data = data_matrix.SubMatrix(0, data_matrix.RowCount, i, 1);
                         first_case_thru = false;
                     }
                     else if (!first_case_thru && !same_value_array[i])
                     {
-                        deepcopy = deepcopy.Append(data_matrix.SubMatrix(0, data_matrix.RowCount, i, 1));
+                        varying_data = varying_data.Append(data_matrix.SubMatrix(0, data_matrix.RowCount, i, 1));
                     }
                 }
             }
             else
             {
-                deepcopy = data_matrix;
+                varying_data = data_matrix;
             }
 
-            int horizontal_xcolumns = deepcopy.ColumnCount;
+            int horizontal_xcolumns = varying_data.ColumnCount;
             ///////////////////////////////////////////////////
 
             int optimal_lag;
@@ -232,11 +232,11 @@ namespace BPNN
             if (type == "trend")
             {
                 var identitymatrix = Matrix<double>.Build;
-                deepcopy = deepcopy.Append(identitymatrix.Dense(deepcopy.RowCount, 1, ((i, j) => i + 1)));
+                varying_data = varying_data.Append(identitymatrix.Dense(varying_data.RowCount, 1, ((i, j) => i + 1)));
                 t = 1;
             }
 
-            scale(deepcopy, scaletype, out scaled_input, out scaledminmax);
+            scale(varying_data, scaletype, out scaled_input, out scaledminmax);
 
             // Deterministic seasonal component can be added through constructor option
             Matrix<double> seasonaldummies;
@@ -742,7 +742,7 @@ namespace BPNN
             Matrix<double> output_matrix = Matrix<double>.Build.Dense(horizon, num_outputs);
             Matrix<double> x_matrix = Matrix<double>.Build.Dense(1, num_inputs);
 
-            Vector<double> scaled_var_matrix1 = Vector<double>.Build.Dense(data_len, (i => i + 1));
+            Vector<double> trend_vector = Vector<double>.Build.Dense(data_len, (i => i + 1));
 
             double count = 0;
             for (int i = 0; i < horizon; i++)
@@ -765,7 +765,7 @@ namespace BPNN
                     if (t > 0)
                     {
                         var trend_value = ((double)n_ofs + count);
-                        Matrix<double> scaled_var = trend_scale(scaled_var_matrix1, type, trend_value);
+                        Matrix<double> scaled_var = trend_scale(trend_vector, type, trend_value);
                         x_matrix = x_matrix.Append(scaled_var);
                     }
                     if (q2 > 0)
@@ -867,7 +867,7 @@ namespace BPNN
             Matrix<double> output_matrix = Matrix<double>.Build.Dense(horizon, num_outputs);
             Matrix<double> x_matrix = Matrix<double>.Build.Dense(1, num_inputs);
 
-            Vector<double> scaled_var_matrix1 = Vector<double>.Build.Dense(data_len, (i => i + 1));
+            Vector<double> trend_vector = Vector<double>.Build.Dense(data_len, (i => i + 1));
 
             double count = 0;
             for (int i = 0; i < horizon; i++)
@@ -890,7 +890,7 @@ namespace BPNN
                     if (t > 0)
                     {
                         var trend_value = ((double)n_ofs + count);
-                        Matrix<double> scaled_var = trend_scale(scaled_var_matrix1, type, trend_value);
+                        Matrix<double> scaled_var = trend_scale(trend_vector, type, trend_value);
                         x_matrix = x_matrix.Append(scaled_var);
                     }
                     if (q2 > 0)
@@ -1046,7 +1046,7 @@ namespace BPNN
             Matrix<double> output_matrix = Matrix<double>.Build.Dense(horizon, num_outputs);
             Matrix<double> x_matrix = Matrix<double>.Build.Dense(1, num_inputs);
             var unscaled_var_matrix = Vector<double>.Build;
-            Vector<double> unscaled_var_matrix1 = unscaled_var_matrix.Dense(global_data_len, (i => i + 1));
+            Vector<double> trend_vector = unscaled_var_matrix.Dense(global_data_len, (i => i + 1));
 
             double count = 0;
             for (int i = 0; i < horizon; i++)
@@ -1073,7 +1073,7 @@ namespace BPNN
                     if (global_t > 0)
                     {
                         var trend_value = (global_data_len + count);
-                        Matrix<double> scaled_var = trend_scale(unscaled_var_matrix1, global_type, trend_value);
+                        Matrix<double> scaled_var = trend_scale(trend_vector, global_scaletype, trend_value);
                         x_matrix = x_matrix.Append(scaled_var);
                     }
                     if (global_q2 > 0)
@@ -1137,7 +1137,7 @@ namespace BPNN
             Matrix<double> output_matrix = Matrix<double>.Build.Dense(horizon, num_outputs);
             Matrix<double> x_matrix = Matrix<double>.Build.Dense(1, num_inputs);
             var unscaled_var_matrix = Vector<double>.Build;
-            Vector<double> unscaled_var_matrix1 = unscaled_var_matrix.Dense(global_data_len, (i => i + 1));
+            Vector<double> trend_vector = unscaled_var_matrix.Dense(global_data_len, (i => i + 1));
 
             double count = 0;
             for (int i = 0; i < horizon; i++)
@@ -1164,7 +1164,7 @@ namespace BPNN
                     if (global_t > 0)
                     {
                         var trend_value = (global_data_len + count);
-                        Matrix<double> scaled_var = trend_scale(unscaled_var_matrix1, global_type, trend_value);
+                        Matrix<double> scaled_var = trend_scale(trend_vector, global_scaletype, trend_value);
                         x_matrix = x_matrix.Append(scaled_var);
                     }
                     if (global_q2 > 0)
@@ -1331,7 +1331,7 @@ namespace BPNN
         {            
             Matrix<double> scaledminmax;
             int scaletype = 2;
-            global_type = scaletype;
+            global_scaletype = scaletype;
             int[] nodes;
 
             Matrix<double> scaled_preds;
@@ -1339,12 +1339,12 @@ namespace BPNN
             Matrix<double> train_input, train_output, tune_input, tune_output, full_train_input, full_train_output, full_test_input;
             bool[] samevalues;
             double[] same_values;
-            bool helper_label = Build_neural_net_inputs(data, scaletype, node_array, type, starter, out q2, out t, out scaledminmax, out nodes,
+            bool same_flag = Build_neural_net_inputs(data, scaletype, node_array, type, starter, out q2, out t, out scaledminmax, out nodes,
                                                             out train_input, out train_output, out tune_input, out tune_output, out full_train_input,
                                                             out full_train_output, out full_test_input, out samevalues, out same_values, seasonal);
             global_same_value_array = samevalues;
             global_same_values = same_values;
-            global_same_flag = helper_label;
+            global_same_flag = same_flag;
             global_scaledminmax = scaledminmax;                                             //used for scenario analysis
             global_t = t;
             global_q2 = q2;

@@ -143,7 +143,7 @@ namespace BPNN
             Matrix<double> tmp_col;
 
             tmp_block = new DenseMatrix(partition_dimension, partition_dimension); // appended block
-            tmp_col = new DenseMatrix(partition_dimension, partition_dimension); ; // first loop column
+            tmp_col = new DenseMatrix(partition_dimension, partition_dimension); // first loop column
             Matrix<double> res_mat = new DenseMatrix(partition_dimension, partition_dimension); // matrix of the block multiplications
 
             for (int cur_mat1_row_div = 0; cur_mat1_row_div < mat1_row_divisions; cur_mat1_row_div++) // get the correct sub_matrix by dividing up mat1 in lengths of partition_dimension
@@ -244,10 +244,7 @@ namespace BPNN
             }
             
             // substract data output form network output to get errors
-            Matrix<double> tmp_error_mat = a[M - 1] - output_data;
-
-            
-            error_mat = tmp_error_mat;
+            error_mat = a[M - 1] - output_data;
 
             Matrix<double> sq_error_mat = new DenseMatrix(error_mat.ColumnCount, error_mat.ColumnCount);
             if (error_mat.RowCount > 100 || error_mat.ColumnCount > 100)

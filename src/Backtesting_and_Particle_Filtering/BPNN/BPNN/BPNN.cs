@@ -104,11 +104,7 @@ namespace BPNN
             Matrix<double> dummy_vars;
             Matrix<double> dummy_vars_full;
 
-            var identitymatrix = Matrix<double>.Build;
-            var square_vector = Vector<double>.Build;
-
-
-            Matrix<double> B1f = identitymatrix.DenseIdentity(season);
+            Matrix<double> B1f = Matrix<double>.Build.DenseIdentity(season);
             dummy_vars = B1f.RemoveColumn(season - 1);
 
             Matrix<double> tempA = dummy_vars;
@@ -231,8 +227,7 @@ namespace BPNN
 
             if (type == "trend")
             {
-                var identitymatrix = Matrix<double>.Build;
-                varying_data = varying_data.Append(identitymatrix.Dense(varying_data.RowCount, 1, ((i, j) => i + 1)));
+                varying_data = varying_data.Append(Matrix<double>.Build.Dense(varying_data.RowCount, 1, ((i, j) => i + 1)));
                 t = 1;
             }
 
@@ -303,7 +298,6 @@ namespace BPNN
                 }
             }
 
-            int n = scaled_input.ColumnCount;
             int hidden_nodes;
 
             int num_hidden_layers = node_array.GetLength(0);
@@ -549,8 +543,7 @@ namespace BPNN
                     //if you get to this state, then you didnt scale the matrix
                     break;
             }
-            var var = (new DenseMatrix(1, 1).Add(returnedvalue));
-            return var;
+            return new DenseMatrix(1, 1).Add(returnedvalue);
         }
 
         //this function will run the back propagation neural network for a given dataset and number of hidden layers
@@ -567,14 +560,12 @@ namespace BPNN
                 double forward_pass_result = current_net.Forward_pass();
                 double forward_pass_comparison = 0;
                 int counter = 0;
-                double early_stop_threshold = current_net.current_threshold;
                 bool found_neural_weights = false;
                 for (; (current_threshold > Math.Pow((double)10, -7)) && (counter < 10000); counter++)
                 {
                     current_net.Backward_pass();
                     forward_pass_comparison = current_net.Forward_pass();
                     current_threshold = Math.Abs(forward_pass_result - forward_pass_comparison);
-                    early_stop_threshold = current_net.current_threshold;
                     forward_pass_result = forward_pass_comparison;
                 }
 
@@ -601,14 +592,12 @@ namespace BPNN
                 double forward_pass_result = current_net.Forward_pass();
                 double forward_pass_comparison = 0;
                 int counter = 0;
-                double early_stop_threshold = current_net.current_threshold;
                 bool found_neural_weights = false;
                 for (; (current_threshold > Math.Pow((double)10, -7)) && (counter < 100000) && (forward_pass_result > Math.Pow((double)10, -6)); counter++)
                 {
                     current_net.Backward_pass();
                     forward_pass_comparison = current_net.Forward_pass();
                     current_threshold = Math.Abs(forward_pass_result - forward_pass_comparison);
-                    early_stop_threshold = current_net.current_threshold;
                     forward_pass_result = forward_pass_comparison;
                 }
 
@@ -654,11 +643,6 @@ namespace BPNN
 
         private Matrix<double> pointwise_mult(Matrix<double> a, Matrix<double> b)
         {
-            if (a.RowCount == b.RowCount)
-            {
-                var tempvar = a.ColumnCount; //somewhat confusing notation, just for testing to make sure they are same size, might change the name of the exception to reflect original variable names
-                                             //we are actually checking to make sure we are running correctly in cases that are mathematically impossible, and have declared vars here to do it
-            }
             Matrix<double> returnmatrix = new DenseMatrix(a.RowCount, a.ColumnCount);
             for (int i = 0; i < a.RowCount; i++)
             {
@@ -738,7 +722,6 @@ namespace BPNN
 
             int num_inputs = (int)((double)input.ColumnCount / (double)lag);
             int num_outputs = (int)((double)input.ColumnCount / (double)lag) - t - q2;
-            int number_out_of_sample = input.RowCount;
             Matrix<double> output_matrix = Matrix<double>.Build.Dense(horizon, num_outputs);
             Matrix<double> x_matrix = Matrix<double>.Build.Dense(1, num_inputs);
 
@@ -783,8 +766,7 @@ namespace BPNN
                         {
                             seasonpos = seasonpos - 1;
                         }
-                        var identitymatrix = Matrix<double>.Build;
-                        Matrix<double> season_dummy_matrix = identitymatrix.DenseIdentity(q2 + 1);
+                        Matrix<double> season_dummy_matrix = Matrix<double>.Build.DenseIdentity(q2 + 1);
                         season_dummy_matrix = season_dummy_matrix.RemoveColumn(q2);
                         Matrix<double> scaled_season_dummy_matrix = (season_dummy_matrix.Row(seasonpos).ToRowMatrix());
                         x_matrix = x_matrix.Append(scaled_season_dummy_matrix);
@@ -863,7 +845,6 @@ namespace BPNN
 
             int num_inputs = (int)((double)input.ColumnCount / (double)lag);
             int num_outputs = (int)((double)input.ColumnCount / (double)lag) - t - q2;
-            int number_out_of_sample = input.RowCount;
             Matrix<double> output_matrix = Matrix<double>.Build.Dense(horizon, num_outputs);
             Matrix<double> x_matrix = Matrix<double>.Build.Dense(1, num_inputs);
 
@@ -908,8 +889,7 @@ namespace BPNN
                         {
                             seasonpos = seasonpos - 1;
                         }
-                        var identitymatrix = Matrix<double>.Build;
-                        Matrix<double> season_dummy_matrix = identitymatrix.DenseIdentity(q2 + 1);
+                        Matrix<double> season_dummy_matrix = Matrix<double>.Build.DenseIdentity(q2 + 1);
                         season_dummy_matrix = season_dummy_matrix.RemoveColumn(q2);
                         Matrix<double> scaled_season_dummy_matrix = (season_dummy_matrix.Row(seasonpos).ToRowMatrix());
                         x_matrix = x_matrix.Append(scaled_season_dummy_matrix);
@@ -1045,8 +1025,7 @@ namespace BPNN
             int number_out_of_sample = scaled_prediction_input.RowCount;
             Matrix<double> output_matrix = Matrix<double>.Build.Dense(horizon, num_outputs);
             Matrix<double> x_matrix = Matrix<double>.Build.Dense(1, num_inputs);
-            var unscaled_var_matrix = Vector<double>.Build;
-            Vector<double> trend_vector = unscaled_var_matrix.Dense(global_data_len, (i => i + 1));
+            Vector<double> trend_vector = Vector<double>.Build.Dense(global_data_len, (i => i + 1));
 
             double count = 0;
             for (int i = 0; i < horizon; i++)
@@ -1091,8 +1070,7 @@ namespace BPNN
                         {
                             seasonpos = seasonpos - 1;
                         }
-                        var identitymatrix = Matrix<double>.Build;
-                        Matrix<double> season_dummy_matrix = identitymatrix.DenseIdentity(global_q2 + 1);
+                        Matrix<double> season_dummy_matrix = Matrix<double>.Build.DenseIdentity(global_q2 + 1);
                         season_dummy_matrix = season_dummy_matrix.RemoveColumn(global_q2);
                         Matrix<double> scaled_season_dummy_matrix = (season_dummy_matrix.Row(seasonpos).ToRowMatrix());
                         x_matrix = x_matrix.Append(scaled_season_dummy_matrix);
@@ -1136,8 +1114,7 @@ namespace BPNN
             int number_out_of_sample = scaled_prediction_input.RowCount;
             Matrix<double> output_matrix = Matrix<double>.Build.Dense(horizon, num_outputs);
             Matrix<double> x_matrix = Matrix<double>.Build.Dense(1, num_inputs);
-            var unscaled_var_matrix = Vector<double>.Build;
-            Vector<double> trend_vector = unscaled_var_matrix.Dense(global_data_len, (i => i + 1));
+            Vector<double> trend_vector = Vector<double>.Build.Dense(global_data_len, (i => i + 1));
 
             double count = 0;
             for (int i = 0; i < horizon; i++)
@@ -1182,8 +1159,7 @@ namespace BPNN
                         {
                             seasonpos = seasonpos - 1;
                         }
-                        var identitymatrix = Matrix<double>.Build;
-                        Matrix<double> season_dummy_matrix = identitymatrix.DenseIdentity(global_q2 + 1);
+                        Matrix<double> season_dummy_matrix = Matrix<double>.Build.DenseIdentity(global_q2 + 1);
                         season_dummy_matrix = season_dummy_matrix.RemoveColumn(global_q2);
                         Matrix<double> scaled_season_dummy_matrix = (season_dummy_matrix.Row(seasonpos).ToRowMatrix());
                         x_matrix = x_matrix.Append(scaled_season_dummy_matrix);
@@ -1359,7 +1335,6 @@ namespace BPNN
                 Matrix<double> scaled_preds_no_use = Run_Neural_Net(nodes, train_input, train_output, act_fn, scaledminmax, out trained_neural_networks);
                 int number_out_of_sample = tune_input.RowCount;
 
-                Matrix<double> deep_copy = new DenseMatrix(1, 1);
                 
 
 

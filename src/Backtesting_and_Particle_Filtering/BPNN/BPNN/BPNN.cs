@@ -377,8 +377,8 @@ namespace BPNN
                 Matrix<double> col_divided_by_sd = col_minus_mean.Divide(std_dev).ToColumnMatrix();
 
                 //using descriptive varaible to calculate largest number and smallest number in vector
-                scaleminmax[1, i] = (double)descriptive_statistics.Minimum;
-                scaleminmax[2, i] = (double)descriptive_statistics.Maximum;
+                scaleminmax[1, i] = descriptive_statistics.Minimum;
+                scaleminmax[2, i] = descriptive_statistics.Maximum;
 
                 //Save Y min and max in order to transform it back to original scale and save it for the scenario analysis
                 double Yminimum = scaleminmax[1, i];
@@ -507,8 +507,8 @@ namespace BPNN
             double std_dev = descriptive_statistics.StandardDeviation;
             double descaledsd = descaledmean / std_dev;
 
-            double Yminimum = (double)descriptive_statistics.Minimum;
-            double Ymaximum = (double)descriptive_statistics.Maximum;
+            double Yminimum = descriptive_statistics.Minimum;
+            double Ymaximum = descriptive_statistics.Maximum;
             double returnedvalue = value;
             switch (type)
             {
@@ -561,7 +561,7 @@ namespace BPNN
                 double forward_pass_comparison = 0;
                 int counter = 0;
                 bool found_neural_weights = false;
-                for (; (current_threshold > Math.Pow((double)10, -7)) && (counter < 10000); counter++)
+                for (; (current_threshold > Math.Pow(10, -7)) && (counter < 10000); counter++)
                 {
                     current_net.Backward_pass();
                     forward_pass_comparison = current_net.Forward_pass();
@@ -593,7 +593,7 @@ namespace BPNN
                 double forward_pass_comparison = 0;
                 int counter = 0;
                 bool found_neural_weights = false;
-                for (; (current_threshold > Math.Pow((double)10, -7)) && (counter < 100000) && (forward_pass_result > Math.Pow((double)10, -6)); counter++)
+                for (; (current_threshold > Math.Pow(10, -7)) && (counter < 100000) && (forward_pass_result > Math.Pow(10, -6)); counter++)
                 {
                     current_net.Backward_pass();
                     forward_pass_comparison = current_net.Forward_pass();
@@ -747,13 +747,13 @@ namespace BPNN
                     count = count + 1;
                     if (t > 0)
                     {
-                        var trend_value = ((double)n_ofs + count);
+                        var trend_value = (n_ofs + count);
                         Matrix<double> scaled_var = trend_scale(trend_vector, type, trend_value);
                         x_matrix = x_matrix.Append(scaled_var);
                     }
                     if (q2 > 0)
                     {
-                        int last_number = (int)(n_ofs + (int)count + global_starter - (double)1);
+                        int last_number = n_ofs + (int)count + global_starter - 1;
                         int seasonpos;
 
                         Math.DivRem(last_number, q2 + 1, out seasonpos);
@@ -806,7 +806,7 @@ namespace BPNN
                         MSE = MSE + ((just_differences.SubMatrix(0, just_differences.RowCount, i, 1).Transpose().Multiply(just_differences.SubMatrix(0, just_differences.RowCount, i, 1)))[0,0]);
                     }
 
-                    MSE = MSE / ((double)(unscaled_output_global.RowCount * K));
+                    MSE = MSE / (unscaled_output_global.RowCount * K);
                     OutofSampleMSE = MSE;
                 }
                 else
@@ -828,7 +828,7 @@ namespace BPNN
                         MSE = MSE + ((just_differences.SubMatrix(0, just_differences.RowCount, i, 1).Transpose().Multiply(just_differences.SubMatrix(0, just_differences.RowCount, i, 1)))[0, 0]);
                     }
 
-                    MSE = MSE / ((double)(unscaled_output_global.RowCount * unscaled_output_global.ColumnCount));
+                    MSE = MSE / (unscaled_output_global.RowCount * unscaled_output_global.ColumnCount);
                     OutofSampleMSE = MSE;
                 }
             }
@@ -870,13 +870,13 @@ namespace BPNN
                     count = count + 1;
                     if (t > 0)
                     {
-                        var trend_value = ((double)n_ofs + count);
+                        var trend_value = (n_ofs + count);
                         Matrix<double> scaled_var = trend_scale(trend_vector, type, trend_value);
                         x_matrix = x_matrix.Append(scaled_var);
                     }
                     if (q2 > 0)
                     {
-                        int last_number = (int)(n_ofs + (int)count + global_starter - (double)1);
+                        int last_number = n_ofs + (int)count + global_starter - 1;
                         int seasonpos;
 
                          Math.DivRem(last_number, q2 + 1, out seasonpos);
@@ -928,7 +928,7 @@ namespace BPNN
                         MSE = MSE + ((just_differences.SubMatrix(0, just_differences.RowCount, i, 1).Transpose().Multiply(just_differences.SubMatrix(0, just_differences.RowCount, i, 1)))[0, 0]);
                     }
 
-                    MSE = MSE / ((double)(unscaled_output_global.RowCount * K));
+                    MSE = MSE / (unscaled_output_global.RowCount * K);
                     OutofSampleMSE = MSE;
                 }
                 else
@@ -950,7 +950,7 @@ namespace BPNN
                         MSE = MSE + ((just_differences.SubMatrix(0, just_differences.RowCount, i, 1).Transpose().Multiply(just_differences.SubMatrix(0, just_differences.RowCount, i, 1)))[0, 0]);
                     }
 
-                    MSE = MSE / ((double)(unscaled_output_global.RowCount * unscaled_output_global.ColumnCount));
+                    MSE = MSE / (unscaled_output_global.RowCount * unscaled_output_global.ColumnCount);
                     OutofSampleMSE = MSE;
                 }
             }
@@ -1057,7 +1057,7 @@ namespace BPNN
                     }
                     if (global_q2 > 0)
                     {
-                        int last_number = (int)(global_data_len + (int)count + global_starter - (double)1);
+                        int last_number = global_data_len + (int)count + global_starter - 1;
                         int seasonpos;
 
                         Math.DivRem(last_number, global_q2 + 1, out seasonpos);
@@ -1146,7 +1146,7 @@ namespace BPNN
                     }
                     if (global_q2 > 0)
                     {
-                        int last_number = (int)(global_data_len + (int)count + global_starter - (double)1);
+                        int last_number = global_data_len + (int)count + global_starter - 1;
                         int seasonpos;
 
                         Math.DivRem(last_number, global_q2 + 1, out seasonpos);

@@ -32,7 +32,7 @@ namespace BPNN
         private bool global_same_flag;
         private bool[] global_same_value_array;
         private double[] global_same_values;
-        private int n_ofs; //number of out of sample observations
+        private int n_ofs; //row index at which the out of sample observations start
         public Matrix<double> unscaled_output_global;
         public Matrix<double> unscaled_predictions;
         private int K;
@@ -1197,7 +1197,7 @@ namespace BPNN
 
         /// <summary> Computes tms factor calculations with one line by using defaults for out sample variables, and other core variables</summary>
         /// <param name = "data">the full data either scaled or unscaled</param>
-        /// <param name = "num_out_of_sample">the number of out of sample observations taken from data for tuning and stopping</param>
+        /// <param name = "num_out_of_sample">the row index at which the out of sample observations, taken from data for tuning and stopping, start (0 for none)</param>
         /// <param name = "cols">the columns for scenario analysis, if not specified, will not run scenario analysis. Scenario analysis test's a specified value to see what kind of effect it has in the neural network.</param>
         public ComputeNeuralNet(Matrix<double> data, int num_out_of_sample, int[] cols = null)
         {
@@ -1212,7 +1212,7 @@ namespace BPNN
 
         /// <summary> Computes tms factor calculations with one line by using defaults for out sample variables, and other core variables</summary>
         /// <param name = "data">the full data either scaled or unscaled</param>
-        /// <param name = "num_out_of_sample">the number of out of sample observations taken from data for tuning and stopping</param>
+        /// <param name = "num_out_of_sample">the row index at which the out of sample observations, taken from data for tuning and stopping, start (0 for none)</param>
         /// <param name = "cols">the columns for scenario analysis, if not specified, will not run scenario analysis. Scenario analysis test's a specified value to see what kind of effect it has in the neural network.</param>
         public ComputeNeuralNet(Matrix<double> data, int num_out_of_sample, int K_from_outside, int[] cols = null)
         {
@@ -1229,7 +1229,7 @@ namespace BPNN
         /// <param name = "data">the full data either scaled or unscaled</param>
         /// <param name = "activation_fn">the type of activation function used for all but the final layer. Final layer is currently required to be linear</param>
         /// <param name = "node_array">an num_layers size array with number of nodes at each layer. Number of nodes at a layer should almost always be at least as big as data size for that layer</param>
-        /// <param name = "num_out_of_sample">the number of out of sample observations taken from data for tuning and stopping</param>
+        /// <param name = "num_out_of_sample">the row index at which the out of sample observations, taken from data for tuning and stopping, start (0 for none)</param>
         /// <param name = "lag">the lag length that should be used in the neural network</param>
         /// <param name = "cols">the columns for scenario analysis, if not specified, will not run scenario analysis. Scenario analysis test's a specified value to see what kind of effect it has in the neural network.</param>
         public ComputeNeuralNet(Matrix<double> data, string activation_fn, int[] node_array, int num_out_of_sample, int lag, int[] cols = null)
@@ -1246,7 +1246,7 @@ namespace BPNN
         /// <param name = "data">the full data either scaled or unscaled</param>
         /// <param name = "activation_fn">the type of activation function used for all but the final layer. Final layer is currently required to be linear</param>
         /// <param name = "node_array">an num_layers size array with number of nodes at each layer. Number of nodes at a layer should almost always be at least as big as data size for that layer</param>
-        /// <param name = "num_out_of_sample">the number of out of sample observations taken from data for tuning and stopping</param>
+        /// <param name = "num_out_of_sample">the row index at which the out of sample observations, taken from data for tuning and stopping, start (0 for none)</param>
         /// <param name = "lag">the lag length that should be used in the neural network</param>
         /// <param name = "cols">the columns for scenario analysis, if not specified, will not run scenario analysis. Scenario analysis test's a specified value to see what kind of effect it has in the neural network.</param>
         public ComputeNeuralNet(Matrix<double> data, string activation_fn, int[] node_array, int num_out_of_sample, int lag, int K_from_outside, int[] cols = null)
@@ -1262,7 +1262,7 @@ namespace BPNN
         /// <summary> Computes tms factor calculations with one line by using defaults for out sample variables, and other core variables</summary>
         /// <param name = "data">the full data either scaled or unscaled</param>
         /// <param name = "activation_fn">the type of activation function used for all but the final layer. Final layer is currently required to be linear</param>
-        /// <param name = "num_out_of_sample">the number of out of sample observations taken from data for tuning and stopping</param>
+        /// <param name = "num_out_of_sample">the row index at which the out of sample observations, taken from data for tuning and stopping, start (0 for none)</param>
         /// <param name = "lag">the lag length that should be used in the neural network</param>
         /// <param name = "cols">the columns for scenario analysis, if not specified, will not run scenario analysis. Scenario analysis test's a specified value to see what kind of effect it has in the neural network.</param>
         public ComputeNeuralNet(Matrix<double> data, string activation_fn, int num_out_of_sample, int lag, int[] cols = null)
@@ -1279,7 +1279,7 @@ namespace BPNN
         /// <summary> Computes tms factor calculations with one line by using defaults for out sample variables, and other core variables</summary>
         /// <param name = "data">the full data either scaled or unscaled</param>
         /// <param name = "activation_fn">the type of activation function used for all but the final layer. Final layer is currently required to be linear</param>
-        /// <param name = "num_out_of_sample">the number of out of sample observations taken from data for tuning and stopping</param>
+        /// <param name = "num_out_of_sample">the row index at which the out of sample observations, taken from data for tuning and stopping, start (0 for none)</param>
         /// <param name = "lag">the lag length that should be used in the neural network</param>
         /// <param name = "cols">the columns for scenario analysis, if not specified, will not run scenario analysis. Scenario analysis test's a specified value to see what kind of effect it has in the neural network.</param>
         public ComputeNeuralNet(Matrix<double> data, string activation_fn, int num_out_of_sample, int lag, int K_from_outside, int[] cols = null)
@@ -1295,11 +1295,11 @@ namespace BPNN
 
 
 
-        /// <summary> Computs general full effec</summary>
+        /// <summary> Computes the full fit: the hold-out forecast, if any, then the network trained on all rows</summary>
         /// <param name = "data">the full data either scaled or unscaled</param>
         /// <param name = "node_array">a num_layers size array with number of nodes at each layer. Number of nodes at a layer should almost always be at least as big as data size for that layer</param>
         /// <param name = "act_fn">the type of activation function used for all but the final layer. Final layer is currently required to be linear</param>
-        /// <param name = "type">whether or not to add a time trend or seasonal dummy variable to use as a covariate, currently works for no dummy vars but is not properly implemented for dummy variables</param>
+        /// <param name = "type">"trend" to add a time trend to use as a covariate; seasonal dummies are set by seasonal</param>
         /// <param name = "seasonal">int that specifies the seasonality of the time series. If the value is 1, deterministic seasonal dummies are not included. If value is 2 or greater, deterministic dummies will be added.</param>
         /// <param name = "starter">the time the time sereis starts at</param>
         /// <param name = "cols">the columns for scenario analysis, if not specified, will not run scenario analysis. Scenario analysis test's a specified value to see what kind of effect it has in the neural network.</param>
